@@ -35,7 +35,9 @@ static class UpdateCheck
     public static Offer Check()
     {
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-        foreach (string page in Pages)
+        // PNL_UPDATE_PAGE, when set, is the one page tried.
+        string only = Environment.GetEnvironmentVariable("PNL_UPDATE_PAGE");
+        foreach (string page in string.IsNullOrEmpty(only) ? Pages : new[] { only })
         {
             try
             {
