@@ -225,7 +225,8 @@ public class RuleTests : Isolated
     public void CheckResolvesTheDownloadLink()
     {
         string root = Serve("files/Kims-Night-Light-Setup.exe");
-        Assert.Equal("9.0.0 " + root + "files/Kims-Night-Light-Setup.exe", UpdateCheck.Check().Version + " " + UpdateCheck.Check().Download);
+        UpdateCheck.Offer offer = UpdateCheck.Check();
+        Assert.Equal("9.0.0 " + root + "files/Kims-Night-Light-Setup.exe", offer.Version + " " + offer.Download);
         Serve("http://127.0.0.1:9/Kims-Night-Light-Setup.exe");
         Assert.Equal("http://127.0.0.1:9/Kims-Night-Light-Setup.exe", UpdateCheck.Check().Download);
     }
