@@ -203,14 +203,13 @@ public class SettingsForm : Form
         int y = 0;
         foreach (Display d in app.Screens)
         {
-            Display dd = d;
             Settings.ScreenPrefs p = app.S.For(d);
 
             CheckBox on = new CheckBox();
             on.SetBounds(4, y, 270, 26);
             on.Text = d.Label + (d.Primary ? "  (main)" : "");
             on.Checked = p.On;
-            on.CheckedChanged += delegate { if (!loading) { app.S.For(dd).On = on.Checked; app.Changed(); } };
+            on.CheckedChanged += delegate { if (!loading) { app.S.For(d).On = on.Checked; app.Changed(); } };
             ToolTip tip = new ToolTip();
             tip.SetToolTip(on, "Id " + d.Id + (d.Connector.Length > 0 ? ", " + d.Connector : "") + ", now " + d.GdiName);
 
@@ -225,9 +224,9 @@ public class SettingsForm : Form
             temp.SelectedIndexChanged += delegate {
                 if (loading) return;
                 int idx = temp.SelectedIndex - 1;
-                int v = idx >= 0 && idx < NightLight.Presets.Length ? NightLight.Presets[idx] : (idx < 0 ? 0 : app.S.For(dd).Temp);
-                app.S.For(dd).Temp = v; app.Changed();
-                if (v > 0) app.Preview(v, dd.Id);
+                int v = idx >= 0 && idx < NightLight.Presets.Length ? NightLight.Presets[idx] : (idx < 0 ? 0 : app.S.For(d).Temp);
+                app.S.For(d).Temp = v; app.Changed();
+                if (v > 0) app.Preview(v, d.Id);
             };
 
             screenPanel.Controls.Add(on);
