@@ -63,8 +63,8 @@ static class Program
         if (args.Length >= 2 && args[0] == "--shot")
         {
             Application.EnableVisualStyles();
-            var engine = new NightLight(true);
-            using (var form = new SettingsForm(engine))
+            var app = new NightLight(true);
+            using (var form = new SettingsForm(app))
             {
                 form.ShowInTaskbar = false;
                 // Invisible and placed far off screen, so the window is laid out and drawn without
