@@ -22,7 +22,7 @@ public class NightLight : ApplicationContext
     readonly Timer timer = new Timer { Interval = 60000 };
     readonly Timer previewTimer = new Timer { Interval = 3000 };    // the schedule takes over again
     Icon nightIcon, dayIcon;
-    SettingsForm settings;
+    SettingsForm settingsForm;
 
     public NightLight() : this(false) { }
 
@@ -72,21 +72,21 @@ public class NightLight : ApplicationContext
     void DisplaysChanged(object sender, EventArgs e)
     {
         Screens = Displays.Enumerate();
-        if (settings != null) settings.RefreshScreens();
+        if (settingsForm != null) settingsForm.RefreshScreens();
         Apply();
     }
 
     // Opens the settings window, or brings the open one to the front.
     public void OpenSettings()
     {
-        if (settings == null)
+        if (settingsForm == null)
         {
-            settings = new SettingsForm(this);
-            settings.FormClosed += delegate { settings = null; };
-            settings.Show();
+            settingsForm = new SettingsForm(this);
+            settingsForm.FormClosed += delegate { settingsForm = null; };
+            settingsForm.Show();
         }
-        if (settings.WindowState == FormWindowState.Minimized) settings.WindowState = FormWindowState.Normal;
-        settings.Activate();
+        if (settingsForm.WindowState == FormWindowState.Minimized) settingsForm.WindowState = FormWindowState.Normal;
+        settingsForm.Activate();
     }
 
     public void Changed()
@@ -142,7 +142,7 @@ public class NightLight : ApplicationContext
         SystemEvents.DisplaySettingsChanged -= DisplaysChanged;
         Restore();
         tray.Dispose();
-        if (settings != null) settings.Close();
+        if (settingsForm != null) settingsForm.Close();
         window.Dispose();
         base.ExitThreadCore();
     }
